@@ -1,0 +1,40 @@
+using System.Web.Script.Serialization;
+
+namespace CopyTradeMonitor
+{
+    public class TerminalInfo
+    {
+        public string Id;
+        public string Name;        // exe のフォルダ名
+        public string Kind;        // MT4 / MT5
+        public string LogsDir;     // logs フォルダの在り処（無ければ空）。
+
+        public string Label
+        {
+            get { return Name + " (" + Kind + ")"; }
+        }
+
+        public string Key
+        {
+            // Id and Kind together, so the same folder ID stays apart for MT4 and MT5.
+            get { return Id + "/" + Kind; }
+        }
+    }
+
+
+    // シグナルファイルを書いた 1 つの場所。
+    public class DataFolder
+    {
+        public string Id;
+        public string Name;
+        public string Dir;      // 「MQL4\Files」などのフォルダ
+        public bool Portable;
+    }
+
+    public class LogRecord
+    {
+        public string Time;
+        public string Source;
+        public string Msg;
+    }
+}
