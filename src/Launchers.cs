@@ -787,7 +787,7 @@ namespace CopyTradeMonitor
             return events;
         }
 
-        public List<MonEvent> Sample(bool opened, int err, long lag, int positions, double? balance)
+        public List<MonEvent> Sample(bool opened, int err, long lag, int positions, double? balance = null)
         {
             DateTime now = DateTime.Now;
             var events = new List<MonEvent>();
