@@ -124,18 +124,21 @@ namespace CopyTradeMonitor
         /// <summary>text は共有メモリの中身（読めなかったときは null）。</summary>
         public List<MonEvent> Sample(string text)
         {
+            DateTime now = DateTime.Now;
+            long t = ShmReader.ParseTime(text);
+            var info = t < 0 ? null : SlaveInfo.Parse(text, now);
+            // The name asks the monitor, which takes its own lock around View and Ack: so it is
+            // worked out before this lock is taken.
+            string who = Who(info ?? Info);
             lock (_lock)
             {
                 var events = new List<MonEvent>();
-                DateTime now = DateTime.Now;
-                long t = ShmReader.ParseTime(text);
-                if (t < 0)
+                if (info == null)
                 {
                     // Nothing readable: the last write only grows older.
-                    if (_lastSeen.HasValue) Stale(events, now, (long)(now - _lastSeen.Value).TotalSeconds);
+                    if (_lastSeen.HasValue) Stale(events, now, (long)(now - _lastSeen.Value).TotalSeconds, who);
                     return events;
                 }
-                var info = SlaveInfo.Parse(text, now);
                 if (info.Deinit)
                 {
                     Info = info;
@@ -145,7 +148,7 @@ namespace CopyTradeMonitor
                     if (_alerted != "deinit")
                     {
                         _alerted = "deinit";
-                        events.Add(MonEvent.Make(Level.Warn, "slave-deinit-" + Id, "スレーブEAが停止（" + Who(info) + "）",
+                        events.Add(MonEvent.Make(Level.Warn, "slave-deinit-" + Id, "スレーブEAが停止（" + who + "）",
                             "スレーブEAが終了信号を書いて止まりました。EA がチャートから外されたか、MT4/5 が終了しています。"));
                     }
                     return events;
@@ -156,25 +159,25 @@ namespace CopyTradeMonitor
                 // MT4 gets one extra second, as for the master.
                 if (lag < 0 || lag >= StaleSeconds + (info.Platform == "MT4" ? 1 : 0))
                 {
-                    Stale(events, now, lag);
+                    Stale(events, now, lag, who);
                     return events;
                 }
                 Lag = lag;
                 _staleSince = null;
                 if (_alerted != null)
                 {
-                    events.Add(MonEvent.Make(Level.Ok, "slave-recover-" + Id, "回復（スレーブ " + Who(info) + "）",
+                    events.Add(MonEvent.Make(Level.Ok, "slave-recover-" + Id, "回復（スレーブ " + who + "）",
                         (_alerted == "deinit" ? "スレーブEA停止" : "応答なし") + " から回復しました。スレーブEAの更新が再開しています。"));
                     _alerted = null;
                 }
                 State = "ok";
-                Watch(info, now, events);
+                Watch(info, now, who, events);
                 _primed = true;
                 return events;
             }
         }
 
-        private void Stale(List<MonEvent> events, DateTime now, long lag)
+        private void Stale(List<MonEvent> events, DateTime now, long lag, string who)
         {
             Lag = lag;
             if (!_staleSince.HasValue) _staleSince = now;
@@ -182,16 +185,15 @@ namespace CopyTradeMonitor
             {
                 State = "stale";
                 _alerted = "stale";
-                events.Add(MonEvent.Make(Level.Warn, "slave-stale-" + Id, "スレーブ応答なし（" + Who(Info) + "）",
+                events.Add(MonEvent.Make(Level.Warn, "slave-stale-" + Id, "スレーブ応答なし（" + who + "）",
                     string.Format("スレーブEAの更新が {0} 秒止まっています。スレーブの MT4/5 が固まっているか、混んでいる可能性があります。", lag)));
             }
             else if (State == "unknown") State = "stale";
         }
 
         // 動いているスレーブの中身の変化を出来事にする
-        private void Watch(SlaveInfo i, DateTime now, List<MonEvent> events)
+        private void Watch(SlaveInfo i, DateTime now, string who, List<MonEvent> events)
         {
-            string who = Who(i);
             if (i.Code != _lastCode)
             {
                 if (i.Code == 8)
