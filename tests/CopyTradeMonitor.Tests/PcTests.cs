@@ -112,6 +112,35 @@ namespace CopyTradeMonitor.Tests
             Assert.Equal(new[] { a, b }, notify);
         }
 
+        // Job 7 as the Monitor runs it: a window left un-minimized for the set minute is notified once
+        // and minimized (the settings allow 1 minute at least, so this waits a minute).
+        [Fact]
+        public void UnminimizedWindowIsNotifiedAndMinimizedByTheMonitor()
+        {
+            Fx.Config(c => { c.notify_mt_window = true; c.mt_window_notify_minutes = 1; c.auto_minimize_mt = true; c.auto_minimize_mt_minutes = 1; });
+            var mon = new Monitor();
+            bool minimized = false;
+            mon.PcRead = () => Sample(DateTime.Now, 0, 21, "terminal64.exe", 0.0);
+            mon.MtList = () => new List<MtWindow> { Win(21, "700721 - Server: EURUSD,H1", minimized) };
+            mon.MtIdle = () => 0;
+            mon.MtMinimize = h => minimized = h == new IntPtr(21);
+            try
+            {
+                mon.Start();
+                Assert.True(Fx.WaitFor(() => Fx.Event(mon, "mt-automin-15") != null, 80000));
+                var notice = Fx.Event(mon, "mt-window");
+                Assert.Equal("MT4/5 の画面が最小化されていません（1件）", notice.Title);
+                Assert.StartsWith("MT5（口座 700721）。", notice.Text);
+                Assert.True(minimized);
+                Assert.Equal("MT4/5 の画面を自動で最小化しました（MT5（口座 700721））", Fx.Event(mon, "mt-automin-15").Title);
+                Assert.Single(mon.GetSnapshot().Events.FindAll(e => e.Key == "mt-window"));
+            }
+            finally
+            {
+                mon.Stop();
+            }
+        }
+
         // Job 7 through the Monitor: "最小化する" minimizes the un-minimized windows of the login.
         [Fact]
         public void MinimizeMtAsksForTheWindowsOfTheLogin()
