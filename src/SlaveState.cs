@@ -415,11 +415,6 @@ namespace CopyTradeMonitor
             lock (_lock) _ackKey = ProblemKey();
         }
 
-        public bool Acked
-        {
-            get { lock (_lock) return _ackKey != null && _ackKey == ProblemKey(); }
-        }
-
         public SlaveView View()
         {
             lock (_lock)
