@@ -258,10 +258,9 @@ namespace CopyTradeMonitor
             string error = null;
             try { res = await Task.Run(() => LogCompare.Load(CompareDays, cfg.pip_sizes, cfg.data_dirs)); }
             catch (Exception ex) { error = ex.Message; }
-            // A newer load wins; a window hidden meanwhile (TrimWhileHidden) does not want it.
+            // A newer load wins.
             if (gen != _cmpGen) return;
             _cmpReload.IsEnabled = true;
-            if (!_cmpLoaded) return;
             if (error != null) { _cmpInfo.Text = "ログを読めませんでした: " + error; return; }
             _cmpResult = res;
             _cmpInfo.Text = "MT4/5 " + res.Terminals + " 個・ログ " + res.Files + " ファイル・コピーの記録 " + res.Links + " 件（" + DateTime.Now.ToString("HH:mm:ss") + " に読みました）"

@@ -394,34 +394,19 @@ namespace CopyTradeMonitor
             return dp;
         }
 
-        // ---------- hidden: drop the big lists ----------
+        // ---------- hidden: free memory ----------
+        private int _trimmedAt = -1;    // _statusBuilds when memory was last freed
+
         /// <summary>
-        /// Called on each tick while the window is hidden, minimized or the session is away: the
-        /// bound lists are released and the signatures and counters reset, so every list is built
-        /// again when the window is looked at.
+        /// Called on each tick while the window is hidden, minimized or the session is away. Every
+        /// grid, signature, counter, loaded month and compare result stays as it is; memory is
+        /// freed once per hidden spell (a visible tick counts up _statusBuilds and ends the spell).
         /// </summary>
         private void TrimWhileHidden()
         {
-            _masterGrid.ItemsSource = null;
-            _slaveGrid.ItemsSource = null;
-            _mrowsShown = null;
-            _srowsShown = null;
-            _stoppedRows = new List<AccountRow>();
-            _pairGrid.ItemsSource = null;
-            _pairSig = null;
-            _eventGrid.ItemsSource = null;
-            _eventCount = -1;
-            _eventTop = null;
-            _histGrid.ItemsSource = null;
-            _histRows = null;
-            _histVersion = 0;
-            _histOlder = new List<TradeRecord>();
-            _histFrom = DateTime.MinValue;
-            _cmpGrid.ItemsSource = null;
-            _cmpPairs.Children.Clear();
-            _cmpResult = null;
-            _cmpShown = null;
-            _cmpLoaded = false;
+            if (_trimmedAt == _statusBuilds) return;
+            _trimmedAt = _statusBuilds;
+            GC.Collect();
         }
     }
 }

@@ -127,6 +127,9 @@ namespace CopyTradeMonitor
             DateTime now = DateTime.Now;
             long t = ShmReader.ParseTime(text);
             var info = t < 0 ? null : SlaveInfo.Parse(text, now);
+            // The stop write may hold only the mark: the last known Info is kept, marked stopped,
+            // so the slave keeps its login and magic.
+            if (info != null && info.Deinit && Info != null) { info = Info; info.Deinit = true; }
             // The name asks the monitor, which takes its own lock around View and Ack: so it is
             // worked out before this lock is taken.
             string who = Who(info ?? Info);

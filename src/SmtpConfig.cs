@@ -344,7 +344,7 @@ namespace CopyTradeMonitor
             string s = (raw ?? "").Trim();
             if (s.StartsWith(ShmDiscovery.SlavePrefix, System.StringComparison.OrdinalIgnoreCase))
                 s = s.Substring(ShmDiscovery.SlavePrefix.Length);
-            s = System.Text.RegularExpressions.Regex.Replace(s, @"[\s/,\-＿／]+", "_");
+            s = System.Text.RegularExpressions.Regex.Replace(s, @"[\s/,\-＿／，－]+", "_");
             if (!System.Text.RegularExpressions.Regex.IsMatch(s, @"^[0-9]{1,20}(_[0-9]{1,20})?$"))
                 return null;
             return s;

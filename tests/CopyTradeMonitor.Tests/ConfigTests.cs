@@ -100,6 +100,8 @@ namespace CopyTradeMonitor.Tests
         [InlineData(" 123 / 456 ", "123_456")]
         [InlineData("123／456", "123_456")]
         [InlineData("123,456", "123_456")]
+        [InlineData("123，456", "123_456")]
+        [InlineData("123－456", "123_456")]
         [InlineData("123", "123")]
         [InlineData("1_2_3", null)]
         [InlineData("abc", null)]

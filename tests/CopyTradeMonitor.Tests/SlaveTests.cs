@@ -89,6 +89,10 @@ namespace CopyTradeMonitor.Tests
                 Assert.True(Fx.WaitFor(() => view().State == "deinit"));
                 Assert.Equal(Level.Warn, Fx.Event(mon, "slave-deinit-800201_11").Level);
                 Assert.Equal("EA停止", view().StateJp);
+                // The stop write holds only the mark: the slave keeps its login and magic.
+                Assert.True(view().Info.Deinit);
+                Assert.Equal("800201", view().Info.Login);
+                Assert.Equal("11", view().Info.Magic);
             }
             finally
             {
