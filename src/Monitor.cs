@@ -690,7 +690,11 @@ namespace CopyTradeMonitor
 
                 // When the process list could not be read, counts fall back to a lookup by name so
                 // that counting does not stop.
-                foreach (var e in _proc.Sample(mtPids != null ? CountsOf(mtPids) : CountsByName()))
+                var counts = mtPids != null ? CountsOf(mtPids) : CountsByName();
+                // Sampled under _lock, as ClearAlerts, Resume and GetSnapshot touch the same state.
+                List<MonEvent> procEvents;
+                lock (_lock) procEvents = _proc.Sample(counts);
+                foreach (var e in procEvents)
                     AddEvent(e, true);
                 try { CheckMtWindowsWith(mtPids); }
                 catch (Exception e) { Log("MT4/5 の画面の確認で例外: " + e.Message); }

@@ -61,6 +61,7 @@ namespace CopyTradeMonitor
         /// </summary>
         int _dropped;                                    // キューから溢れて捨てた件数
         bool _sendingDiscord;
+        List<Item> _inFlight;                            // the batch being posted; overflow never drops it
         bool _sendingMail;
         /// <summary>
         /// True while the wait comes from Discord's own limit (429 or bucket reset). Draining then
@@ -298,12 +299,12 @@ namespace CopyTradeMonitor
                 {
                     _dq.Add(it);
                     // 上限 200 件を超えたら、上限に収まるまで古い情報通知から捨てる。
-                    // 緊急の通知と宛先を指定した通知は捨てない。
+                    // 緊急の通知と宛先を指定した通知、送信中の通知は捨てない。
                     // いくら捨てたかは次にまとめて送る 1 件に書く（下の Summary）。
                     for (int i = 0; _dq.Count > MaxPending && i < _dq.Count; )
                     {
                         var o = _dq[i];
-                        if (o.Ev.Level == Level.Info && o.Ev.Channel == null)
+                        if (o.Ev.Level == Level.Info && o.Ev.Channel == null && (_inFlight == null || !_inFlight.Contains(o)))
                         {
                             _dq.RemoveAt(i);
                             _dropped++;
@@ -425,6 +426,7 @@ namespace CopyTradeMonitor
                         {
                             batch = Pick();
                             _sendingDiscord = true;
+                            _inFlight = batch;
                         }
                     }
 
@@ -448,7 +450,7 @@ namespace CopyTradeMonitor
                 {
                     // Cleared even after an exception, otherwise Flush would wait out its full
                     // deadline.
-                    lock (_lock) { _sendingDiscord = false; }
+                    lock (_lock) { _sendingDiscord = false; _inFlight = null; }
                 }
             }
         }
@@ -731,7 +733,10 @@ namespace CopyTradeMonitor
                     if (ra <= 0) ra = 5;
                     retryAfter = Math.Min(ra, 120);
                 }
-                return "NG: " + (resp != null ? ((int)resp.StatusCode).ToString() + " " : "") + wex.Message;
+                string ng = "NG: " + (resp != null ? ((int)resp.StatusCode).ToString() + " " : "") + wex.Message;
+                // The error answer is closed so that its pooled connection is freed.
+                if (resp != null) resp.Close();
+                return ng;
             }
             catch (Exception e) { return "NG: " + e.Message; }
         }
