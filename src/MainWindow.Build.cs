@@ -12,10 +12,7 @@ namespace CopyTradeMonitor
 {
     public partial class MainWindow : Window
     {
-        /// <summary>
-        /// Seconds between full rebuilds of the copy-history list, and the default of the MT4/5
-        /// window notice (minutes) when its box cannot be read.
-        /// </summary>
+        /// <summary>Seconds between full rebuilds of the copy-history list.</summary>
         private const int HistBigRefreshSec = 60;
 
         private readonly Monitor _mon;

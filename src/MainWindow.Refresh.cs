@@ -129,82 +129,81 @@ namespace CopyTradeMonitor
                                 StateJp = v.StateJp + (v.Acked ? "（確認済み）" : ""),
                                 PlBrush = InkBrush,
                             };
-                            AccountRow r2 = r;
                             // With no SlaveInfo readable, the login and magic come from the name,
                             // split on '_'. With no '_', the magic shows as "-".
                             if (v.State == "missing" || v.State == "waiting")
                             {
                                 string[] idParts = v.Name.Split('_');
-                                r2.Slave = idParts[0];
-                                r2.Magic = idParts.Length > 1 ? idParts[1] : "-";
-                                r2.Note = v.State == "missing" ? "MT4/5終了かEA未起動" : "探しています…";
-                                r2.Account = r2.Slave;
-                                r2.Nick = NickOf(r2.Slave);
-                                r2.CanRemove = v.State == "missing";
-                                r2.Hint = v.State == "missing" ? Advice.ForKey("slave-missing-") : "";
-                                FillScreen(r2, s.MtWins, r2.Slave, s.Pc);
-                                FinishRow(r2);
-                                krows.Add(r2);
+                                r.Slave = idParts[0];
+                                r.Magic = idParts.Length > 1 ? idParts[1] : "-";
+                                r.Note = v.State == "missing" ? "MT4/5終了かEA未起動" : "探しています…";
+                                r.Account = r.Slave;
+                                r.Nick = NickOf(r.Slave);
+                                r.CanRemove = v.State == "missing";
+                                r.Hint = v.State == "missing" ? Advice.ForKey("slave-missing-") : "";
+                                FillScreen(r, s.MtWins, r.Slave, s.Pc);
+                                FinishRow(r);
+                                krows.Add(r);
                             }
                             else if (i == null)
                             {
-                                r2.Slave = v.Name;
-                                r2.Note = "読み取り中…";
+                                r.Slave = v.Name;
+                                r.Note = "読み取り中…";
                                 // Only the part before the first '_' is used as the account for
                                 // the nickname and window lookup.
-                                r2.Account = v.Name.Split('_')[0];
-                                r2.Nick = NickOf(r2.Account);
-                                FillScreen(r2, s.MtWins, r2.Account, s.Pc);
-                                FinishRow(r2);
-                                krows.Add(r2);
+                                r.Account = v.Name.Split('_')[0];
+                                r.Nick = NickOf(r.Account);
+                                FillScreen(r, s.MtWins, r.Account, s.Pc);
+                                FinishRow(r);
+                                krows.Add(r);
                             }
                             else
                             {
-                                r2.Slave = i.Login;
-                                r2.Magic = i.Magic;
-                                r2.Platform = i.Platform;
-                                r2.Version = i.Version + (i.Demo ? " (デモ)" : "");
-                                r2.Account = i.Login;
-                                r2.Nick = NickOf(i.Login);
+                                r.Slave = i.Login;
+                                r.Magic = i.Magic;
+                                r.Platform = i.Platform;
+                                r.Version = i.Version + (i.Demo ? " (デモ)" : "");
+                                r.Account = i.Login;
+                                r.Nick = NickOf(i.Login);
                                 // Only a slave whose EA reported deinit can be removed. A live
                                 // slave never sets CanRemove here.
-                                r2.CanRemove = i.Deinit;
-                                FillScreen(r2, s.MtWins, i.Login, s.Pc);
-                                r2.Hint = v.State == "stale" ? Advice.ForKey("slave-stale-") :
-                                          i.Deinit ? Advice.ForKey("slave-deinit-") :
-                                          (v.Level == "warn" || v.Level == "critical" ? Advice.ForSlave(i) : "");
+                                r.CanRemove = i.Deinit;
+                                FillScreen(r, s.MtWins, i.Login, s.Pc);
+                                r.Hint = v.State == "stale" ? Advice.ForKey("slave-stale-") :
+                                         i.Deinit ? Advice.ForKey("slave-deinit-") :
+                                         (v.Level == "warn" || v.Level == "critical" ? Advice.ForSlave(i) : "");
 
                                 // For a deinit slave, master, positions and P/L are left blank,
                                 // since its last values no longer describe a running copy.
                                 if (i.Deinit)
                                 {
-                                    r2.Note = "EAが外された　最終更新 " + (v.LastSeen == null ? "-" : v.LastSeen.Value.ToString("MM/dd HH:mm:ss"));
+                                    r.Note = "EAが外された　最終更新 " + (v.LastSeen == null ? "-" : v.LastSeen.Value.ToString("MM/dd HH:mm:ss"));
                                 }
                                 else
                                 {
-                                    r2.Master = i.MasterAccount + (i.MasterAlive ? "" : "（応答なし）");
-                                    r2.PosText = i.SlavePos + " / " + i.MasterPos;
+                                    r.Master = i.MasterAccount + (i.MasterAlive ? "" : "（応答なし）");
+                                    r.PosText = i.SlavePos + " / " + i.MasterPos;
                                     double pl = i.Realized + i.Floating;
                                     // The three-section format gives an explicit sign and drops
                                     // decimals, for example 1234.6 shows as "+1,235", -50 as
                                     // "-50", and 0 as "0".
-                                    r2.PlText = pl.ToString("+#,0;-#,0;0") + (i.Currency.Length > 0 ? " " + i.Currency : "");
-                                    r2.PlBrush = pl < 0 ? LevelBrush["critical"] : pl > 0 ? LevelBrush["ok"] : InkBrush;
-                                    r2.RealizedText = i.Realized.ToString("+#,0;-#,0;0");
-                                    r2.FloatingText = i.Floating.ToString("+#,0;-#,0;0");
-                                    r2.CntOpen = i.CntOpen.ToString();
-                                    r2.CntClose = i.CntClose.ToString();
-                                    r2.CntSkip = i.CntSkip.ToString();
-                                    r2.CntError = i.CntError.ToString();
-                                    r2.LagText = v.Lag < 0 ? "-" : v.Lag + " 秒前";
+                                    r.PlText = pl.ToString("+#,0;-#,0;0") + (i.Currency.Length > 0 ? " " + i.Currency : "");
+                                    r.PlBrush = pl < 0 ? LevelBrush["critical"] : pl > 0 ? LevelBrush["ok"] : InkBrush;
+                                    r.RealizedText = i.Realized.ToString("+#,0;-#,0;0");
+                                    r.FloatingText = i.Floating.ToString("+#,0;-#,0;0");
+                                    r.CntOpen = i.CntOpen.ToString();
+                                    r.CntClose = i.CntClose.ToString();
+                                    r.CntSkip = i.CntSkip.ToString();
+                                    r.CntError = i.CntError.ToString();
+                                    r.LagText = v.Lag < 0 ? "-" : v.Lag + " 秒前";
                                     var notes = new List<string>();
                                     if (i.LossLimit > 0) notes.Add("許容損失 -" + i.LossLimit.ToString("#,0"));
                                     if (i.ProfitLimit > 0) notes.Add("目標利益 +" + i.ProfitLimit.ToString("#,0"));
                                     if (i.LastError.Length > 0) notes.Add("最後のエラー: " + i.LastError);
-                                    r2.Note = string.Join("　", notes);
+                                    r.Note = string.Join("　", notes);
                                 }
-                                FinishRow(r2);
-                                krows.Add(r2);
+                                FinishRow(r);
+                                krows.Add(r);
                             }
                         }
                         _srowsShown = ApplyRows(_slaveGrid, _srowsShown, krows);
@@ -241,7 +240,7 @@ namespace CopyTradeMonitor
                         // ---------- 対応表（マスターのポジションと、それをコピーしたスレーブのポジション） ----------
                         var pr = BuildPairRows(s);
                         _pairTabSummary.Text = PairSummary(pr) + "　　左：マスターのポジション　右：それをコピーしたスレーブのポジション";
-                        var sig = new System.Text.StringBuilder();
+                        var sig = new StringBuilder();
                         // The signature covers every displayed field that can change. The grid is
                         // rebound only when it differs, because rebinding resets selection and
                         // scroll.
@@ -569,10 +568,7 @@ namespace CopyTradeMonitor
             // step.
             if (root != null) root.LayoutTransform = Math.Abs(scale - 1.0) < 0.001 ? null : new ScaleTransform(scale, scale);
             _fontLabel.Text = ((int)Math.Round(scale * 100)) + "%";
-            // The value is copied to a local so the save lambda captures this value, not the
-            // field, which may change again.
-            double fs = scale;
-            _mon.SaveUiConfig(c => c.ui_font_scale = fs);
+            _mon.SaveUiConfig(c => c.ui_font_scale = scale);
         }
 
         // ---------- 前に開いていたタブと、前に置いていたウィンドウの位置・大きさに戻す ----------

@@ -344,7 +344,7 @@ namespace CopyTradeMonitor
                 c.tray_notify = _traySilent.IsChecked == true ? "silent"
                               : (_traySound.IsChecked == true ? "sound" : "off");
                 c.notify_mt_window = _notifyMtWin.IsChecked == true;
-                c.mt_window_notify_minutes = ParseInt(_mtWinMinutes.Text, HistBigRefreshSec);
+                c.mt_window_notify_minutes = ParseInt(_mtWinMinutes.Text, 60);
                 c.notify_slave_wait = _notifySlaveWait.IsChecked == true;
                 c.notify_slave_skip = _notifySlaveSkip.IsChecked == true;
                 c.notify_slave_hours = _notifySlaveHours.IsChecked == true;
