@@ -30,26 +30,26 @@ namespace CopyTradeMonitor
         public double slave_loss_alert = 0;
         public bool start_minimized = false;
         public bool ui_detail_view = false;
-        public System.Collections.Generic.List<string> accounts = new System.Collections.Generic.List<string>();
+        public List<string> accounts = new List<string>();
 
         // v2.19: マスター口座のシグナルファイルを自動で見つけるか
         // （楽天MT4/5・LINE証券MT5 の Files 直下、AppData 配下を探す）。手動登録したフォルダとは別枠。
         public bool auto_discover_masters = true;
 
-        public System.Collections.Generic.List<string> slave_accounts = new System.Collections.Generic.List<string>();
+        public List<string> slave_accounts = new List<string>();
 
         // v2.19: スレーブ側の口座番号も、同じ「シグナルフォルダ名が口座番号」の仕組みで
         // 自動検出する（GMO MT5 が使うファイルフォルダ共有・KTN MT5 が使う filesフォルダ
         // コピー配布・楽天/LINE の外付けフォルダ、の3方式）。手動登録したフォルダとは別枠。
         public bool auto_discover_slaves = true;
 
-        public System.Collections.Generic.List<string> terminals = new System.Collections.Generic.List<string>();
-        public System.Collections.Generic.List<string> data_dirs = new System.Collections.Generic.List<string>();
+        public List<string> terminals = new List<string>();
+        public List<string> data_dirs = new List<string>();
 
-        public System.Collections.Generic.List<string> slave_status_names = new System.Collections.Generic.List<string>();
+        public List<string> slave_status_names = new List<string>();
 
         public bool read_logs = true;
-        public System.Collections.Generic.List<string> process_names = new System.Collections.Generic.List<string> { "terminal", "terminal64" };
+        public List<string> process_names = new List<string> { "terminal", "terminal64" };
 
         public string discord_webhook = "";
         public bool discord_enabled = true;
@@ -164,7 +164,7 @@ namespace CopyTradeMonitor
             try
             {
                 // ほかのMTが同じファイルをその瞬間に書いていると読めないので少し待って読み直す
-                System.Exception last = null;
+                Exception last = null;
                 // Only IOException retries, at most 5 reads about 300 ms apart; parse errors and a
                 // null result stop at once since rereading would not help.
                 for (int i = 0; i < 5; i++)
@@ -172,7 +172,7 @@ namespace CopyTradeMonitor
                     try
                     {
                         string json = System.IO.File.ReadAllText(Path);
-                        var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+                        var ser = new JavaScriptSerializer();
                         var cfg = ser.Deserialize<AppConfig>(json);
                         if (cfg != null)
                         {
@@ -229,7 +229,7 @@ namespace CopyTradeMonitor
         {
             // Second resolution keeps names unique per second; a second backup in the same second
             // overwrites the first.
-            return Path + ".broken-" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss");
+            return Path + ".broken-" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
         }
 
 
@@ -240,19 +240,19 @@ namespace CopyTradeMonitor
         public void Normalize()
         {
             if (accounts == null)
-                accounts = new System.Collections.Generic.List<string>();
+                accounts = new List<string>();
             if (terminals == null)
-                terminals = new System.Collections.Generic.List<string>();
+                terminals = new List<string>();
             if (slave_status_names == null)
-                slave_status_names = new System.Collections.Generic.List<string>();
+                slave_status_names = new List<string>();
             if (process_names == null || process_names.Count == 0)
-                process_names = new System.Collections.Generic.List<string> { "terminal", "terminal64" };
+                process_names = new List<string> { "terminal", "terminal64" };
             if (smtp == null)
                 smtp = new SmtpConfig();
             if (pip_sizes == null)
-                pip_sizes = new System.Collections.Generic.Dictionary<string, double>();
+                pip_sizes = new Dictionary<string, double>();
             if (nicknames == null)
-                nicknames = new System.Collections.Generic.Dictionary<string, string>();
+                nicknames = new Dictionary<string, string>();
             if (ui_window == null)
                 ui_window = "";
             // Any value outside the three known modes, including null, falls back to "off".
@@ -268,7 +268,7 @@ namespace CopyTradeMonitor
 
             // Entries are trimmed and blanks dropped; duplicates are kept here, unlike data_dirs
             // and slave_accounts.
-            var ac = new System.Collections.Generic.List<string>();
+            var ac = new List<string>();
             foreach (var v in accounts)
             {
                 string t = (v ?? "").Trim();
@@ -278,13 +278,13 @@ namespace CopyTradeMonitor
             accounts = ac;
 
             {
-                var dd = new System.Collections.Generic.List<string>();
-                foreach (var v in (data_dirs ?? new System.Collections.Generic.List<string>()))
+                var dd = new List<string>();
+                foreach (var v in (data_dirs ?? new List<string>()))
                 {
                     string s = TerminalDiscovery.NormalizeDir(v);
                     // Folders match case-insensitively, so "C:\X" and "c:\x" keep only the first
                     // one seen.
-                    if (s.Length > 0 && !dd.Exists(x => string.Equals(x, s, System.StringComparison.OrdinalIgnoreCase)))
+                    if (s.Length > 0 && !dd.Exists(x => string.Equals(x, s, StringComparison.OrdinalIgnoreCase)))
                         dd.Add(s);
                 }
                 data_dirs = dd;
@@ -293,8 +293,8 @@ namespace CopyTradeMonitor
             // v2.16: 手動登録したスレーブ口座フォルダを、自動で見つける口座フォルダと同じ形
             // （正規化して重複をつまむ）にする
             {
-                var sa = new System.Collections.Generic.List<string>();
-                foreach (var v in (slave_accounts ?? new System.Collections.Generic.List<string>()))
+                var sa = new List<string>();
+                foreach (var v in (slave_accounts ?? new List<string>()))
                 {
                     string t = NormalizeSlaveEntry(v);
                     // Invalid entries give null and are dropped; slave entries are compared
@@ -342,10 +342,10 @@ namespace CopyTradeMonitor
         public static string NormalizeSlaveEntry(string raw)
         {
             string s = (raw ?? "").Trim();
-            if (s.StartsWith(ShmDiscovery.SlavePrefix, System.StringComparison.OrdinalIgnoreCase))
+            if (s.StartsWith(ShmDiscovery.SlavePrefix, StringComparison.OrdinalIgnoreCase))
                 s = s.Substring(ShmDiscovery.SlavePrefix.Length);
-            s = System.Text.RegularExpressions.Regex.Replace(s, @"[\s/,\-＿／，－]+", "_");
-            if (!System.Text.RegularExpressions.Regex.IsMatch(s, @"^[0-9]{1,20}(_[0-9]{1,20})?$"))
+            s = Regex.Replace(s, @"[\s/,\-＿／，－]+", "_");
+            if (!Regex.IsMatch(s, @"^[0-9]{1,20}(_[0-9]{1,20})?$"))
                 return null;
             return s;
         }
@@ -354,13 +354,13 @@ namespace CopyTradeMonitor
         {
             // Normalizing first means the saved JSON already holds the cleaned values.
             Normalize();
-            var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+            var ser = new JavaScriptSerializer();
             string json = ser.Serialize(this);
             // 途中で止まっても本ファイルの形を守る
             string tmpPath = Path + ".tmp";
             // UTF-8 without a BOM; the whole text goes to .tmp first, so a crash leaves
             // config.json whole.
-            System.IO.File.WriteAllText(tmpPath, json, new System.Text.UTF8Encoding(false));
+            System.IO.File.WriteAllText(tmpPath, json, new UTF8Encoding(false));
             if (!System.IO.File.Exists(Path))
             {
                 // Without an existing file File.Replace would fail, so a plain rename is used.
@@ -394,7 +394,7 @@ namespace CopyTradeMonitor
 
         public AppConfig Clone()
         {
-            var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
+            var ser = new JavaScriptSerializer();
             // Deep copy by serializing and reading back, so lists and dictionaries are not shared
             // with the original.
             var copy = ser.Deserialize<AppConfig>(ser.Serialize(this));

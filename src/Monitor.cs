@@ -41,7 +41,7 @@ namespace CopyTradeMonitor
         public Func<PcSample> PcRead = PcUsage.Read;
         private DateTime _pcErrorAt = DateTime.MinValue;
 
-        // ---- スレーブ（CopyTradeState_{magic}） ----
+        // ---- スレーブ（CopyTradeState_{login}_{magic}） ----
         private readonly Dictionary<string, SlaveState> _slaves = new Dictionary<string, SlaveState>();
         private readonly Dictionary<string, SlaveTarget> _slaveTargets = new Dictionary<string, SlaveTarget>();
         private string _slaveDiscoveryError = "";
@@ -820,10 +820,10 @@ namespace CopyTradeMonitor
             // Minimizing is asynchronous, so the list is read again after a short wait. A window
             // that has since vanished counts as minimized.
             Thread.Sleep(700);
-            var now2 = RefreshMtWindows();
+            var relisted = RefreshMtWindows();
             foreach (var w in toMinimize)
             {
-                var cur = now2.Find(x => x.Key == w.Key);
+                var cur = relisted.Find(x => x.Key == w.Key);
                 bool ok = cur == null || cur.Minimized;
                 var nm = w.NameWith(NickOf);
                 Log("MT4/5 の画面を自動で最小化" + (ok ? "" : "できず") + ": " + nm);
@@ -843,12 +843,12 @@ namespace CopyTradeMonitor
         public List<MtWindow> RefreshMtWindows()
         {
             var list = ListMt(null);
-            List<MtWindow> a, b;
+            List<MtWindow> toNotify, toMinimize;
             lock (_lock)
             {
                 // The notify and minimize flags are false, so only the timers and the cached list
                 // are refreshed; the out lists are ignored.
-                _mtWatch.Update(list, DateTime.Now, false, 1, false, 1, out a, out b);
+                _mtWatch.Update(list, DateTime.Now, false, 1, false, 1, out toNotify, out toMinimize);
                 _mtWins = list;
             }
             return list;
@@ -987,7 +987,7 @@ namespace CopyTradeMonitor
             }
         }
 
-        // ---------- スレーブの稼働情報（CopyTradeState_{magic}_{account}） ----------
+        // ---------- スレーブの稼働情報（CopyTradeState_{login}_{magic}） ----------
         private void LoopSlaves()
         {
             DateTime lastDiscovery = DateTime.MinValue;

@@ -89,7 +89,7 @@ namespace CopyTradeMonitor
 
         public static List<TerminalInfo> Discover()
         {
-            return Discover((IEnumerable<string>)null);
+            return Discover(null);
         }
 
         public static List<TerminalInfo> Discover(IEnumerable<string> extraDirs)
@@ -169,7 +169,7 @@ namespace CopyTradeMonitor
                     p.Dispose();
                 }
             }
-            return RunningPortableDirs((IEnumerable<int>)pids);
+            return RunningPortableDirs(pids);
         }
 
         public static List<string> RunningPortableDirs(IEnumerable<int> pids)
@@ -363,7 +363,7 @@ namespace CopyTradeMonitor
                     fs.Seek(_offset, SeekOrigin.Begin);
                     // At most 1 MiB is read per call. Anything left over is picked up on the next
                     // Poll, because the offset advances only by what was read.
-                    int want = (int)Math.Min((long)MaxRead, length - _offset);
+                    int want = (int)Math.Min(MaxRead, length - _offset);
                     chunk = new byte[want];
                     int got = fs.Read(chunk, 0, want);
                     // The file can shrink between the length check and the read. Trimming to the

@@ -140,35 +140,35 @@ namespace CopyTradeMonitor
             AppConfig c = _cfg();
 
             // 通知の種類ごとに、履歴に積むか・メールで送るかをそれぞれの設定で決めます。
-            bool inApp, m;
+            bool inApp, mail;
             bool send;
             if (IsPosition(ev))
             {
                 inApp = c.notify_position_change;
-                m = c.mail_notify_position_change;
+                mail = c.mail_notify_position_change;
             }
             else if (IsMtWindow(ev))
             {
-                // 端末のダイアログ — 専用の設定に従う。
+                // 最小化されていない MT4/5 の画面 — 専用の設定に従う。
                 inApp = c.notify_mt_window;
-                m = false;
+                mail = false;
             }
             else if (IsSlaveInfo(ev, c, out send))
             {
                 // スレーブの決済待ち / スキップ / 時間外 — それぞれ別の欄に従う。
                 inApp = send;
-                m = false;
+                mail = false;
             }
             else if (IsPcLoad(ev, c, out send))
             {
                 // PCのCPUが高い状態が続いてる / PCのメモリが高い状態が続いてる — それぞれ別の欄に従う。
                 inApp = send;
-                m = false;
+                mail = false;
             }
             else if (IsAbnormal(ev))
             {
                 inApp = c.notify_abnormal;
-                m = c.mail_notify_abnormal;
+                mail = c.mail_notify_abnormal;
             }
             else
             {
@@ -176,8 +176,8 @@ namespace CopyTradeMonitor
                 return false;
             }
 
-            if (!MailEnabled) m = false;
-            if (!inApp && !m) return false;
+            if (!MailEnabled) mail = false;
+            if (!inApp && !mail) return false;
 
             // Only Warn and Critical are throttled, per Key, to one per repeat_minutes. force
             // skips the check and also leaves the timestamp unchanged.
@@ -197,7 +197,7 @@ namespace CopyTradeMonitor
                 }
             }
 
-            Enqueue(ev, inApp, m);
+            Enqueue(ev, inApp, mail);
             return true;
         }
 
@@ -490,9 +490,9 @@ namespace CopyTradeMonitor
 
             // A single routine item is sent in full only when no drops need reporting. Otherwise
             // the Summary format carries the drop line.
-            bool first = batch.Count == 1 && (Urgent(batch[0]) || dropped == 0);
-            if (first) dropped = 0;
-            string body = first ? Single(batch[0].Ev) : Summary(batch, dropped);
+            bool single = batch.Count == 1 && (Urgent(batch[0]) || dropped == 0);
+            if (single) dropped = 0;
+            string body = single ? Single(batch[0].Ev) : Summary(batch, dropped);
 
             double retryAfter;
             int remaining;
@@ -531,13 +531,12 @@ namespace CopyTradeMonitor
                     Update(it);
                 }
 
-                double ml = minInterval;
                 _limited = false;
                 // The bucket is empty (Remaining 0), so the wait runs until its reset if that is
                 // longer than the usual gap. Example: reset 2.5 s with a 1 s gap gives a 2.7 s
                 // wait.
-                if (remaining == 0 && resetAfter > ml) { ml = resetAfter + 0.2; _limited = true; }
-                _nextDiscordAt = DateTime.Now.AddSeconds(ml);
+                if (remaining == 0 && resetAfter > minInterval) { minInterval = resetAfter + 0.2; _limited = true; }
+                _nextDiscordAt = DateTime.Now.AddSeconds(minInterval);
             }
         }
 
@@ -563,7 +562,7 @@ namespace CopyTradeMonitor
 
         static string PositionLine(MonEvent ev) { return ev.At.ToString("HH:mm:ss") + " " + ev.Title; }
 
-        /// <summary>端末のダイアログについての情報通知</summary>
+        /// <summary>最小化されていない MT4/5 の画面についての情報通知</summary>
         static bool IsMtWindow(MonEvent ev)
         {
             return ev.Level == Level.Info && (ev.Key ?? "").StartsWith("mt-window");

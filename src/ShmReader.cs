@@ -56,7 +56,7 @@ namespace CopyTradeMonitor
                 return "";
             // The third section prints an exact zero as "0" with no sign.
             return Net.ToString("+#,0.##;-#,0.##;0",
-                System.Globalization.CultureInfo.InvariantCulture)
+                CultureInfo.InvariantCulture)
                 + (string.IsNullOrEmpty(currency) ? "" : " " + currency);
         }
     }
@@ -260,7 +260,7 @@ namespace CopyTradeMonitor
 
         public static string Px(double v)
         {
-            return v.ToString("0.00###", System.Globalization.CultureInfo.InvariantCulture);
+            return v.ToString("0.00###", CultureInfo.InvariantCulture);
         }
 
         public static List<ShmPosition> ParsePositions(string text)
@@ -302,26 +302,26 @@ namespace CopyTradeMonitor
         static double Num(string s)
         {
             double v;
-            return double.TryParse(s, System.Globalization.NumberStyles.Float,
-                System.Globalization.CultureInfo.InvariantCulture, out v) ? v : 0;
+            return double.TryParse(s, NumberStyles.Float,
+                CultureInfo.InvariantCulture, out v) ? v : 0;
         }
 
-        public static void ReadMoney(ShmClose x, string[] p, int at)
+        public static void ReadMoney(ShmClose close, string[] fields, int at)
         {
             double profit, swap, comm;
-            var ci = System.Globalization.CultureInfo.InvariantCulture;
-            var ns = System.Globalization.NumberStyles.Float;
+            var ci = CultureInfo.InvariantCulture;
+            var ns = NumberStyles.Float;
             // All three money fields must parse, or HasMoney stays false and the old values stay
             // as they are.
-            if (p.Length >= at + 3
-                && double.TryParse(p[at], ns, ci, out profit)
-                && double.TryParse(p[at + 1], ns, ci, out swap)
-                && double.TryParse(p[at + 2], ns, ci, out comm))
+            if (fields.Length >= at + 3
+                && double.TryParse(fields[at], ns, ci, out profit)
+                && double.TryParse(fields[at + 1], ns, ci, out swap)
+                && double.TryParse(fields[at + 2], ns, ci, out comm))
             {
-                x.HasMoney = true;
-                x.Profit = profit;
-                x.Swap = swap;
-                x.Commission = comm;
+                close.HasMoney = true;
+                close.Profit = profit;
+                close.Swap = swap;
+                close.Commission = comm;
             }
         }
 
@@ -369,8 +369,8 @@ namespace CopyTradeMonitor
                 var f = part.Split(',');
                 double b;
                 return (f.Length >= 2 && double.TryParse(f[1],
-                    System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out b))
+                    NumberStyles.Float,
+                    CultureInfo.InvariantCulture, out b))
                     ? (double?)b : null;
             }
             return null;

@@ -26,8 +26,8 @@ namespace CopyTradeMonitor
         public bool Paused;
         public DateTime RunSince;            // 今回の実行の開始
         public DateTime AckAt;               // ユーザーが「全部確認済み」を押した時刻（全体の状態判定に使う）
-        public string SlaveDiscoveryError = "";  // スレーブのログフォルダの場所を決められなかった理由（空なら決められた）
-        public List<MtWindow> MtWins = new List<MtWindow>();   // 端末に出ているダイアログ
+        public string SlaveDiscoveryError = "";  // 共有メモリの一覧を読めなかった理由（空なら読めた）
+        public List<MtWindow> MtWins = new List<MtWindow>();   // MT4/5 の画面
         public List<string> Accounts;           // アカウント番号
         public List<string> SlaveAccounts;      // スレーブのアカウント番号
 

@@ -6,7 +6,7 @@ namespace CopyTradeMonitor
     {
         public string Id;
         public string Name;        // exe のフォルダ名
-        public string Kind;        // MT4 / MT5
+        public string Kind;        // MQL4 / MQL5
         public string LogsDir;     // logs フォルダの在り処（無ければ空）。
 
         public string Label
@@ -22,12 +22,12 @@ namespace CopyTradeMonitor
     }
 
 
-    // シグナルファイルを書いた 1 つの場所。
+    // MT4/5 のデータフォルダ 1 つ。
     public class DataFolder
     {
         public string Id;
         public string Name;
-        public string Dir;      // 「MQL4\Files」などのフォルダ
+        public string Dir;      // MQL4・MQL5・logs を持つフォルダ
         public bool Portable;
     }
 

@@ -159,7 +159,7 @@ namespace CopyTradeMonitor
                 var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                 var order = new List<string>();
                 var lines = new Dictionary<string, string>();
-                var today = DateTime.Today; var start = new DateTime(today.Year, DateTime.Today.Month, 1);
+                var today = DateTime.Today; var start = new DateTime(today.Year, today.Month, 1);
 
                 for (int back = LoadMonths - 1; back >= 0; back--)
                 {
@@ -1175,7 +1175,7 @@ namespace CopyTradeMonitor
                 var closeAt = r.CloseTime;
                 // Holding time is left blank when either time is missing or the close time comes
                 // before the open time.
-                var held = r.IsOpen || !openAt.HasValue || !closeAt.HasValue || !(closeAt.Value >= openAt.Value)
+                var held = r.IsOpen || !openAt.HasValue || !closeAt.HasValue || closeAt.Value < openAt.Value
                     ? ""
                     : ((long)(closeAt.Value - openAt.Value).TotalSeconds).ToString();
                 var cells = new[]
