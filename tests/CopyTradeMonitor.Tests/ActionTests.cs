@@ -19,7 +19,7 @@ namespace CopyTradeMonitor.Tests
             Assert.Equal(slaves, snap.Slaves.ConvertAll(v => v.Name));
         }
 
-        // Job 14: removing one account and clearing the registrations change the config, the
+        // Removing one account and clearing the registrations change the config, the
         // targets and the events.
         [Fact]
         public void RemovingAndClearingRegistrations()
@@ -67,7 +67,7 @@ namespace CopyTradeMonitor.Tests
             }
         }
 
-        // Job 14: "確認しました" acknowledges what is shown now; it shows again when the state changes.
+        // "確認しました" acknowledges what is shown now; it shows again when the state changes.
         [Fact]
         public void ClearAlertsAcknowledgesWhatIsShown()
         {
@@ -101,7 +101,7 @@ namespace CopyTradeMonitor.Tests
             }
         }
 
-        // Job 14: while paused nothing is detected; resuming starts over from the config.
+        // While paused nothing is detected; resuming starts over from the config.
         [Fact]
         public void PauseStopsDetectionUntilResumed()
         {

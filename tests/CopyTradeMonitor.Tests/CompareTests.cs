@@ -30,7 +30,7 @@ namespace CopyTradeMonitor.Tests
             return b;
         }
 
-        // Job 12: an MT4 master journal, an MT5 slave journal and the slave EA's link lines give
+        // An MT4 master journal, an MT5 slave journal and the slave EA's link lines give
         // one compared row with prices and delays, the pair, its rows and the CSV.
         [Fact]
         public void CompareJoinsMasterAndSlaveJournalsThroughTheEaLinks()

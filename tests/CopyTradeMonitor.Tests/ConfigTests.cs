@@ -7,7 +7,7 @@ namespace CopyTradeMonitor.Tests
 {
     public class ConfigTests
     {
-        // Job 13: save -> load keeps every setting; a half-finished save (.tmp only) is taken; a broken
+        // Save -> load keeps every setting; a half-finished save (.tmp only) is taken; a broken
         // file gives defaults, a backup and a note that the monitor raises when it starts.
         [Fact]
         public void SettingsRoundTripAndBrokenOrHalfSavedFilesAreRecovered()

@@ -53,7 +53,7 @@ namespace CopyTradeMonitor.Tests
             return h.GetIfChanged(ref v);
         }
 
-        // Job 11: a copy, an uncopied master position (with the EA's skip reason) and a master
+        // A copy, an uncopied master position (with the EA's skip reason) and a master
         // without slaves; the jsonl read back by a new history, and the CSV rows.
         [Fact]
         public void HistoryRecordsCopiesUncopiedAndMasterOnlyTradesAndReadsThemBack()

@@ -39,7 +39,7 @@ namespace CopyTradeMonitor.Tests
             }));
         }
 
-        // Job 5: lines that the EA appends to its log become the events of LogRules.
+        // Lines that the EA appends to its log become the events of LogRules.
         [Fact]
         public void EaLogLinesBecomeEvents()
         {
@@ -78,7 +78,7 @@ namespace CopyTradeMonitor.Tests
             }
         }
 
-        // Job 10: at the set minute the daily summary reports each master, each slave terminal's
+        // At the set minute the daily summary reports each master, each slave terminal's
         // log counts, each slave's status and each registered slave that is missing.
         [Fact]
         public void DailySummaryReportsMastersLogsAndSlaves()

@@ -10,7 +10,7 @@ namespace CopyTradeMonitor.Tests
             return "TIME," + time + "|ACC,10000.5,10000.5,700001,JPY|PLT,MT5|EMPTY|<END>";
         }
 
-        // Job 1: master health, as the window runs it: fresh -> stale -> dead -> recovered -> gone,
+        // Master health, as the window runs it: fresh -> stale -> dead -> recovered -> gone,
         // the missing alert reaching Discord.
         [Fact]
         public void MasterHealthFollowsTheMemoryAndReachesDiscord()

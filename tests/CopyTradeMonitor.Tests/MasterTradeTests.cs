@@ -12,7 +12,7 @@ namespace CopyTradeMonitor.Tests
             return "TIME," + Fx.Time() + "|ACC,10000,10000,700101,JPY|PLT,MT5|" + records + "|<END>";
         }
 
-        // Job 2: a new master position and a CLS line become mopen-/mclose- events with Pos filled;
+        // A new master position and a CLS line become mopen-/mclose- events with Pos filled;
         // what was open at the first look, old positions and pending orders are not news.
         [Fact]
         public void MasterOpensAndClosesBecomeTradeEvents()

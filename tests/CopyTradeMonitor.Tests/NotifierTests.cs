@@ -19,7 +19,7 @@ namespace CopyTradeMonitor.Tests
             return st;
         }
 
-        // Job 9: alerts alone, routine notices batched, a 429 retried, switching Discord off drops
+        // Alerts alone, routine notices batched, a 429 retried, switching Discord off drops
         // what waits, and a test send still goes out.
         [Fact]
         public void DiscordSendsAlertsAloneBatchesRoutineRetriesAndStopsWhenSwitchedOff()

@@ -23,7 +23,7 @@ namespace CopyTradeMonitor.Tests
             };
         }
 
-        // Job 6: fewer MT4/5 processes than were running is Critical proc-down; "確認しました" rebases.
+        // Fewer MT4/5 processes than were running is Critical proc-down; "確認しました" rebases.
         [Fact]
         public void FewerTerminalsAlertUntilCleared()
         {
@@ -78,7 +78,7 @@ namespace CopyTradeMonitor.Tests
             Assert.Equal("proc-down", Assert.Single(sample(0)).Key);
         }
 
-        // Job 7: the spell of an un-minimized window is judged by the Monitor's DateTime.Now and
+        // The spell of an un-minimized window is judged by the Monitor's DateTime.Now and
         // the settings allow 1 minute at least, so the watch is driven here with its own `now`.
         [Fact]
         public void UnminimizedWindowsAreNotifiedAndMinimizedOncePerSpell()
@@ -112,7 +112,7 @@ namespace CopyTradeMonitor.Tests
             Assert.Equal(new[] { a, b }, notify);
         }
 
-        // Job 7 as the Monitor runs it: a window left un-minimized for the set minute is notified once
+        // As the Monitor runs it, a window left un-minimized for the set minute is notified once
         // and minimized (the settings allow 1 minute at least, so this waits a minute).
         [Fact]
         public void UnminimizedWindowIsNotifiedAndMinimizedByTheMonitor()
@@ -141,7 +141,7 @@ namespace CopyTradeMonitor.Tests
             }
         }
 
-        // Job 7 through the Monitor: "最小化する" minimizes the un-minimized windows of the login.
+        // Through the Monitor, "最小化する" minimizes the un-minimized windows of the login.
         [Fact]
         public void MinimizeMtAsksForTheWindowsOfTheLogin()
         {
@@ -165,7 +165,7 @@ namespace CopyTradeMonitor.Tests
             }
         }
 
-        // Job 8: CPU at or above pc_cpu_pct on average for pc_cpu_minutes (by the samples' times)
+        // CPU at or above pc_cpu_pct on average for pc_cpu_minutes (by the samples' times)
         // is Warn pc-cpu-high naming the MT4/5 that use most; back below is pc-cpu-ok.
         [Fact]
         public void HighCpuIsReportedAndItsEnd()

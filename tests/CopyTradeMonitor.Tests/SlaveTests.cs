@@ -22,7 +22,7 @@ namespace CopyTradeMonitor.Tests
             return mon.GetSnapshot().Events.FindAll(e => e.Key == key).Count;
         }
 
-        // Job 3: the slave's status memory becomes its view; a state code, a master ticket left
+        // The slave's status memory becomes its view; a state code, a master ticket left
         // uncopied, a frozen memory and the deinit mark become events.
         [Fact]
         public void SlaveStatusFollowsTheMemory()
@@ -102,7 +102,7 @@ namespace CopyTradeMonitor.Tests
             }
         }
 
-        // Job 4: a registered slave with no memory is first looked for, then missing (Critical);
+        // A registered slave with no memory is first looked for, then missing (Critical);
         // once its memory appears it is running again.
         [Fact]
         public void RegisteredSlaveGoesMissingAndComesBack()
